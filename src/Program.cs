@@ -89,10 +89,11 @@ namespace FileList3
 
                         using (StringReader reader = new StringReader(output))
                         {
-                            // Only listing rows begin with a "yyyy-MM-dd HH:mm:ss" timestamp;
-                            // headers, separators and the summary line fail this match and are
-                            // skipped.
-                            var regex = new System.Text.RegularExpressions.Regex(@"^\d{4}\-\d{2}\-\d{2}\s\d{2}\:\d{2}\:\d{2}");
+                            // Only listing rows begin with a "yyyy-MM-dd HH:mm:ss" timestamp
+                            // followed by a filled attribute column; headers, separators and the
+                            // summary line, whose attribute column is blank, fail this match and
+                            // are skipped.
+                            var regex = new System.Text.RegularExpressions.Regex(@"^\d{4}\-\d{2}\-\d{2}\s\d{2}\:\d{2}\:\d{2}\s\S");
                             string line;
                             while ((line = reader.ReadLine()) != null)
                             {
@@ -115,7 +116,7 @@ namespace FileList3
                                         _counter++;
                                         Console.WriteLine(_counter.ToString("#,##0") + ": " + fi.FullName + "||" + name);
 
-                                        int x = name.LastIndexOf('\\');
+                                        int x = name.LastIndexOf(Path.DirectorySeparatorChar);
                                         String path = string.Empty;
                                         String filename = string.Empty;
                                         String extension = string.Empty;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using Xunit;
 
 namespace FileList3.Tests
@@ -62,6 +63,32 @@ namespace FileList3.Tests
                 "path\tname\textension\tsize\tmodify_ts\tarchive_type",
                 _root + "\ta.txt\t.txt\t5\t2024-01-02 03:04:06.000\t-",
                 Path.Combine(_root, "sub") + "\tb.md\t.md\t1\t2024-01-02 03:04:06.000\t-",
+            }, Scan());
+        }
+
+        [Fact]
+        public void ZipEntriesAreListedThroughTheCompressionUtility()
+        {
+            String zip = WriteFile("t.zip", "");
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Update))
+            {
+                foreach (var (name, content) in new[] { ("a.txt", "hello"), ("docs/x.txt", "x"), ("empty.txt", ""), (".gitignore", "g") })
+                {
+                    ZipArchiveEntry entry = archive.CreateEntry(name);
+                    entry.LastWriteTime = Stamp;
+                    using (StreamWriter writer = new StreamWriter(entry.Open()))
+                        writer.Write(content);
+                }
+            }
+            File.SetLastWriteTime(zip, Stamp);
+
+            Assert.Equal(new[]
+            {
+                "path\tname\textension\tsize\tmodify_ts\tarchive_type",
+                _root + "\tt.zip\t.zip\t" + new FileInfo(zip).Length + "\t2024-01-02 03:04:06.000\t-",
+                zip + "\ta\t.txt\t5\t2024-01-02 03:04:06\tzip",
+                zip + "||docs\tx\t.txt\t1\t2024-01-02 03:04:06\tzip",
+                zip + "\t.gitignore\t\t1\t2024-01-02 03:04:06\tzip",
             }, Scan());
         }
 

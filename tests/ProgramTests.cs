@@ -69,8 +69,8 @@ namespace FileList3.Tests
         [Fact]
         public void ZipEntriesAreListedThroughTheCompressionUtility()
         {
-            String zip = WriteFile("t.zip", "");
-            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Update))
+            String zip = Path.Combine(_root, "t.zip");
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
                 foreach (var (name, content) in new[] { ("a.txt", "hello"), ("docs/x.txt", "x"), ("empty.txt", ""), (".gitignore", "g") })
                 {

@@ -76,7 +76,7 @@ namespace FileList3
                     {
                         Console.WriteLine("Scanning Compressed File: " + fi.FullName);
 
-                        var p = new System.Diagnostics.Process();
+                        using var p = new System.Diagnostics.Process();
                         p.StartInfo.UseShellExecute = false;
                         p.StartInfo.RedirectStandardOutput = true;
                         p.StartInfo.FileName = _compressionUtility;
@@ -186,9 +186,9 @@ namespace FileList3
                     sw.Write('\t');
                     sw.Write(fi.Extension);
                     sw.Write('\t');
-                    sw.Write(fi.Length);
+                    // Size and time stay blank: reading them again would throw the same
+                    // exception out of this handler.
                     sw.Write('\t');
-                    sw.Write(fi.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                     sw.Write('\t');
                     sw.Write('-');
                     sw.WriteLine();
